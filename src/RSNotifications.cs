@@ -2,6 +2,7 @@ using RisServices.Models;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Microsoft.AspNet.SignalR.Client;
 using Velneto.RISr2.Lib.LogWriter;
 using Velneto.RISr2.Lib.util;
 

@@ -1,0 +1,7 @@
+namespace RisServices.Models
+{
+    public class OverrideStudyLocks
+    {
+        public long[] StudyKeys { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace RisServices.Client
+{
+    public enum RisServicesLogCategoriesEnum
+    {
+        Notifications,
+        Queries,
+        Studies
+    }
+}
