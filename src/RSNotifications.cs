@@ -72,7 +72,7 @@ namespace RisServices.Client
                 {
                     // After a 401 only the token is renewed; no new Start is issued here, so
                     // reconnection depends on Closed firing again.
-                    if (e.GetError().StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                    if (e.Response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                     {
                         LogManager.GetCachedLogger("Authentication").Error("Register to RS Notifications failed. Unauthorized. RefreshAccessToken");
                         await AuthServer.Proxy.AuthServerProxy.Instance.RefreshAccessToken();

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using AuthServer.Proxy;
 using RisServices.Client;
 using RisServices.Models;
 using RisServices.Proxy;
@@ -68,6 +69,23 @@ public class RSNotificationsTests : IDisposable
     {
         await Register(FreePort());
         Assert.True(Logged("RegisterRSNotifications failed"));
+    }
+
+    [Fact]
+    public async Task ReconnectsAfterTheHubComesBackAndRenewsARefusedToken()
+    {
+        var port = FreePort();
+        var hub = StartHub(port);
+        await Register(port);
+        AuthServerProxy.Instance.Token._AccessToken = "stale";
+        hub.StandardInput.Close();
+        hub.WaitForExit();
+        hub = StartHub(port);
+        Assert.True(SpinWait.SpinUntil(() => Logged("Register to EM Notifications succeeded."), 30000));
+        hub.StandardInput.WriteLine("7 LookupUpdate \"Modalities\"");
+        Assert.True(SpinWait.SpinUntil(() => received.Contains("Modalities"), 10000));
+        Assert.True(Logged("Unauthorized"));
+        hub.StandardInput.Close();
     }
 
     private void OnLookup(string lookup)
