@@ -52,7 +52,7 @@ public class RSNotificationsTests : IDisposable
     [Fact]
     public async Task HubCallsReachOnlyThatUsersSubscribersPastOneThatThrows()
     {
-        var hub = await StartHubAndRegister();
+        var hub = await StartHubAndRegister(FreePort());
         hub.StandardInput.WriteLine("7 LookupUpdate \"Throw\"");
         hub.StandardInput.WriteLine("8 LookupUpdate \"Other\"");
         hub.StandardInput.WriteLine("7 LookupUpdate \"Modalities\"");
@@ -75,8 +75,7 @@ public class RSNotificationsTests : IDisposable
     public async Task ReconnectsAfterTheHubComesBackAndRenewsARefusedToken()
     {
         var port = FreePort();
-        var hub = StartHub(port);
-        await Register(port);
+        var hub = await StartHubAndRegister(port);
         AuthServerProxy.Instance.Token._AccessToken = "stale";
         hub.StandardInput.Close();
         hub.WaitForExit();
@@ -105,9 +104,8 @@ public class RSNotificationsTests : IDisposable
         }
     }
 
-    private static async Task<Process> StartHubAndRegister()
+    private static async Task<Process> StartHubAndRegister(int port)
     {
-        var port = FreePort();
         var hub = StartHub(port);
         await Register(port);
         return hub;
