@@ -52,7 +52,7 @@ app.MapGet("/signalr/connect", async (HttpContext context, string connectionToke
 
 app.MapGet("/signalr/start", () => Json(new { Response = "started" }));
 
-app.MapPost("/signalr/abort", (string connectionToken) => connections.TryRemove(connectionToken, out var connection) && connection.Messages.Writer.TryComplete());
+app.MapPost("/signalr/abort", (string connectionToken) => connections.TryGetValue(connectionToken, out var connection) && connection.Messages.Writer.TryComplete());
 
 app.Lifetime.ApplicationStopping.Register(() =>
 {
