@@ -77,6 +77,10 @@ namespace RisServices.Client
                         LogManager.GetCachedLogger("Authentication").Error("Register to RS Notifications failed. Unauthorized. RefreshAccessToken");
                         await AuthServer.Proxy.AuthServerProxy.Instance.RefreshAccessToken();
                     }
+                    else
+                    {
+                        LogManager.GetCachedLogger(RisServicesLogCategoriesEnum.Notifications.DisplayName()).Error("RegisterRSNotifications (reconnect) failed: " + e.ToString());
+                    }
 
 
                 }
